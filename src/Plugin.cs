@@ -49,6 +49,7 @@ namespace Footpath
             // PatchAll applies every [HarmonyPatch] class in this assembly. The rendering-only
             // patches turn themselves off through their own Prepare methods.
             _harmony.PatchAll();
+            TrailCommand.Register();
 
             var go = new UnityEngine.GameObject(PluginName);
             // Kept across scene loads, so the components below live for the whole session.
@@ -68,6 +69,6 @@ namespace Footpath
         /// Removes only this Harmony instance's patches. The null check covers Awake never having
         /// run.
         /// </summary>
-        private void OnDestroy() { _harmony?.UnpatchSelf(); }
+        private void OnDestroy() { _harmony?.UnpatchAll(_harmony.Id); }
     }
 }

@@ -85,7 +85,7 @@ namespace Footpath.Core
             g.Painted[i] = 0;
             g.LastDay[i] = 0;
             g.Floor[i] = ToByte(vanR);
-            g.Flags[i] = CellFlags.Maintained;
+            g.Flags[i] = (byte)CellFlags.Maintained;
         }
 
         public static bool CanCredit(CellGrid g, int i) => !g.Has(i, CellFlags.Maintained);
