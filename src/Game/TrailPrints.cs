@@ -47,7 +47,7 @@ namespace Footpath.Game
         }
 
         private static ParticleSystem _live;
-        private static readonly List<(Cell Cell, float Time)> Live = new List<(Cell, float)>();
+        private static readonly List<(Cell Cell, float Time)> Prints = new List<(Cell, float)>();
         private static readonly Part[] Parts = new Part[2];
 
         public static void OnStep(FootStep step, int effectIndex, Vector3 point)
@@ -71,6 +71,7 @@ namespace Footpath.Game
             int count = StepParts(hit.point, hit.normal, down, size, Parts);
             var euler = DecalEuler(hit.normal, angle);
             // The lifetime is the fade: colour over lifetime takes the alpha to 0 as it runs out.
+            // The slight push into the ground is the one TrailMarks gives its marks.
             for (int p = 0; p < count; p++)
                 _live.Emit(new ParticleSystem.EmitParams
                 {
@@ -82,7 +83,7 @@ namespace Footpath.Game
                     startLifetime = FadeSec,
                 }, 1);
 
-            Live.Add((Cell.FromWorld(hit.point.x, hit.point.z), Time.time));
+            Prints.Add((Cell.FromWorld(hit.point.x, hit.point.z), Time.time));
             LiveVersion++;
         }
 
@@ -92,13 +93,13 @@ namespace Footpath.Game
         /// </summary>
         public static void Tick(Vector3 camPos)
         {
-            int removed = Live.RemoveAll(print => Time.time - print.Time >= FadeSec);
+            int removed = Prints.RemoveAll(print => Time.time - print.Time >= FadeSec);
             if (removed > 0) LiveVersion++;
         }
 
         public static bool HasLivePrintNear(Cell cell)
         {
-            foreach (var print in Live)
+            foreach (var print in Prints)
                 if (Mathf.Abs(print.Cell.X - cell.X) <= 1 && Mathf.Abs(print.Cell.Z - cell.Z) <= 1) return true;
             return false;
         }

@@ -213,14 +213,14 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - 1e-4f; t += deltaTime) Step(deltaTime);
         }
 
-        /// <summary>Destroys every live object and restarts the clock, as loading a new world does.</summary>
+        /// <summary>
+        /// Destroys every live object, as loading a new world does. The clock runs on, as the
+        /// engine's does across scene loads.
+        /// </summary>
         public static void Reset()
         {
             foreach (var go in Object.s_live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) Object.Destroy(go);
             foreach (var o in Object.s_live.ToList()) o.Kill();
-            Time.time = 0f;
-            Time.deltaTime = 0f;
-            Time.frameCount = 0;
         }
 
         internal static void Call(MonoBehaviour mb, string method)

@@ -24,7 +24,7 @@ namespace SeldaTra.UI
             rect.anchoredPosition = _position;
             // Between separated anchors sizeDelta is what the rect adds to the anchored area, so
             // a stretched widget passes the margins here rather than an absolute size.
-            
+            rect.sizeDelta = _size;
         }
 
         readonly Vector2 _anchorMin;
