@@ -5,24 +5,18 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Footpath.Core;
 using Footpath.Game;
 using Footpath.Integration;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Xunit;
 using Object = UnityEngine.Object;
 
 public class GrassTests : IDisposable
 {
     private readonly GraphicsDeviceType _oldDevice = SystemInfo.graphicsDeviceType;
 
-    public void Dispose()
-    {
-        SystemInfo.graphicsDeviceType = _oldDevice;
-        if (TrailConfig.Active != null) TrailConfig.Active.Value = true;
-    }
+    public void Dispose() => SystemInfo.graphicsDeviceType = _oldDevice;
 
     // 11 m from the player's start at the origin, out of reach of its own feet.
     private static readonly Vector3 Spot = new Vector3(8f, 0f, 8f);

@@ -10,11 +10,25 @@ using Footpath;
 /// </summary>
 internal static class Harness
 {
+    private static string _root;
+
+    /// <summary>
+    /// A new game root with an empty config folder, in place of the one made before; the last one
+    /// goes when the run ends.
+    /// </summary>
+    public static string NewRoot()
+    {
+        if (_root != null) Directory.Delete(_root, true);
+        else AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(_root, true);
+        Paths.GameRootPath = _root = Path.Combine(Path.GetTempPath(), "footpath-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+        return _root;
+    }
+
     public static Player Load(bool enabled = true, long session = 1000, float x = 0f, float z = 0f)
     {
         var player = GameWorld.Start(session, x, z);
-        Paths.GameRootPath = Path.Combine(Path.GetTempPath(), "footpath-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Paths.ConfigPath);
+        NewRoot();
         if (!enabled) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"), "[General]\nEnabled = false\n");
         Chainloader.LoadPlugins(typeof(Plugin));
         return player;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -12,7 +11,6 @@ using HarmonyLib;
 using SeldaTra.Config;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Xunit;
 using Logger = BepInEx.Logging.Logger;
 using Object = UnityEngine.Object;
 
@@ -21,30 +19,11 @@ public class OtherTrailsPlugin : BaseUnityPlugin { }
 
 public class PluginTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "footpath-" + Guid.NewGuid().ToString("N"));
-    private readonly string _oldRoot = Paths.GameRootPath;
     private readonly GraphicsDeviceType _oldDevice = SystemInfo.graphicsDeviceType;
-    private readonly ConfigEntry<bool> _oldActive = TrailConfig.Active;
-    private readonly int _oldSynced = Plugin.Sync.Entries.Count;
 
-    public PluginTests()
-    {
-        Paths.GameRootPath = _root;
-        Logger.Lines.Clear();
-        GameWorld.Start();
-    }
+    public PluginTests() => Logger.Lines.Clear();
 
-    public void Dispose()
-    {
-        foreach (var info in Chainloader.PluginInfos.Values)
-            if (info.Instance != null) Object.Destroy(info.Instance);
-        Chainloader.PluginInfos.Clear();
-        Plugin.Sync.Entries.RemoveRange(_oldSynced, Plugin.Sync.Entries.Count - _oldSynced);
-        typeof(TrailConfig).GetProperty(nameof(TrailConfig.Active)).SetValue(null, _oldActive);
-        Paths.GameRootPath = _oldRoot;
-        SystemInfo.graphicsDeviceType = _oldDevice;
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
-    }
+    public void Dispose() => SystemInfo.graphicsDeviceType = _oldDevice;
 
     private static bool Patched(Type type, string method) =>
         Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains(Plugin.PluginGuid) == true;
@@ -59,7 +38,7 @@ public class PluginTests : IDisposable
     {
         SystemInfo.graphicsDeviceType = device;
         bool graphics = device != GraphicsDeviceType.Null;
-        Chainloader.LoadPlugins(typeof(Plugin));
+        Harness.Load();
 
         Assert.Contains("Enabled = true",
             File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg")));
@@ -82,6 +61,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void LoaderRefusesThePluginBesideAnIncompatibleOne()
     {
+        GameWorld.Start();
         Chainloader.LoadPlugins(typeof(OtherTrailsPlugin), typeof(Plugin));
 
         Assert.False(Chainloader.PluginInfos.ContainsKey(Plugin.PluginGuid));
@@ -106,7 +86,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void OrderedConfigBindsInOrderReadsEditsAndSyncs()
     {
-        var path = Path.Combine(_root, "test.cfg");
+        var path = Path.Combine(Harness.NewRoot(), "test.cfg");
         var sink = new Sink();
         var config = new OrderedConfig(new ConfigFile(path, false), sink);
         var enabled = config.Bind("General", "Enabled", true, "On or off.", synced: true);

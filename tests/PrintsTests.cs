@@ -2,45 +2,15 @@
  * J11, live prints, through the plug-in as the loader puts it up: the stand-in FootStep fires the
  * patched RPC_Step as the player walks.
  */
-using System;
-using System.IO;
-using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using Footpath;
 using Footpath.Core;
 using Footpath.Game;
 using Footpath.Integration;
 using UnityEngine;
-using Xunit;
 using Object = UnityEngine.Object;
 
-public class PrintsTests : IDisposable
+public class PrintsTests
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "footpath-" + Guid.NewGuid().ToString("N"));
-    private readonly string _oldRoot = Paths.GameRootPath;
-    private readonly ConfigEntry<bool> _oldActive = TrailConfig.Active;
-    private readonly int _oldSynced = Plugin.Sync.Entries.Count;
-    private readonly Player _player;
-
-    public PrintsTests()
-    {
-        Paths.GameRootPath = _root;
-        _player = GameWorld.Start(x: 300f, z: 300f);
-        Chainloader.LoadPlugins(typeof(Plugin));
-    }
-
-    public void Dispose()
-    {
-        foreach (var info in Chainloader.PluginInfos.Values)
-            if (info.Instance != null) Object.Destroy(info.Instance);
-        Chainloader.PluginInfos.Clear();
-        Plugin.Sync.Entries.RemoveRange(_oldSynced, Plugin.Sync.Entries.Count - _oldSynced);
-        typeof(TrailConfig).GetProperty(nameof(TrailConfig.Active)).SetValue(null, _oldActive);
-        Paths.GameRootPath = _oldRoot;
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
-    }
+    private readonly Player _player = Harness.Load(x: 300f, z: 300f);
 
     private static int Particles(string system) =>
         Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == system).Sum(p => p.particleCount);

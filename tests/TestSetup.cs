@@ -1,2 +1,5 @@
+global using System.Linq;
+global using Xunit;
+
 // The tests share static state (singletons, Harmony patches), so they run one at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -3,36 +3,17 @@
  * the player walks, the collector sends the steps to the zone's owner, which credits, decays,
  * paints and saves them; a client that does not own the zone predicts and reloads.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using Footpath;
 using Footpath.Core;
 using Footpath.Game;
 using Footpath.Integration;
 using UnityEngine;
-using Xunit;
 
-public class TrailTests : IDisposable
+public class TrailTests
 {
     private const float Day = 1800f;
-    private readonly int _synced = Plugin.Sync.Entries.Count;
-    private readonly ConfigEntry<bool> _active = TrailConfig.Active;
-    private readonly string _root = Paths.GameRootPath;
     private Player _player;
     private TerrainComp _tc;
-
-    public void Dispose()
-    {
-        string root = Paths.GameRootPath;
-        PlayerLoop.Reset(); // the plug-in goes with the world, and its patches with it
-        Plugin.Sync.Entries.RemoveRange(_synced, Plugin.Sync.Entries.Count - _synced);
-        typeof(TrailConfig).GetProperty(nameof(TrailConfig.Active)).SetValue(null, _active);
-        Paths.GameRootPath = _root;
-        if (root != _root) System.IO.Directory.Delete(root, true);
-    }
 
     // The player at (10, 0) in zone (0, 0), which already has its terrain compiler unless asked
     // not to, as a zone where the ground was ever edited.
@@ -203,7 +184,7 @@ public class TrailTests : IDisposable
         Assert.True(Wear(13f, 1f) > 0.3f);
 
         GameWorld.Skip(100 * Day);
-        GameWorld.Wait(5f); // a paint pass decays
+        GameWorld.Wait(5.1f); // a paint pass decays
         Assert.Equal(0.4f, Wear(13f, 0f), 3);
         Assert.Equal(0f, Wear(13f, 1f));
     }

@@ -93,8 +93,6 @@ namespace BepInEx.Configuration
             _typedValue = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _typedValue;
@@ -102,7 +100,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }

@@ -1,7 +1,5 @@
 // Stand-in for ServerSync (a library that locks a mod's settings to the server's values):
-// ConfigSync, which keeps the config entries handed to it. ApplyServerValue is what arrives when
-// the server sends a setting: the entry takes the server's value, and the player's file keeps its
-// own.
+// ConfigSync, which keeps the config entries handed to it.
 using System.Collections.Generic;
 using BepInEx.Configuration;
 
@@ -28,19 +26,6 @@ namespace ServerSync
         {
             Entries.Add(configEntry);
             return new SyncedConfigEntry<T>(configEntry);
-        }
-
-        public void ApplyServerValue(string section, string key, object value)
-        {
-            var definition = new ConfigDefinition(section, key);
-            foreach (var entry in Entries)
-            {
-                if (!entry.Definition.Equals(definition)) continue;
-                var save = entry.ConfigFile.SaveOnConfigSet;
-                entry.ConfigFile.SaveOnConfigSet = false;
-                entry.BoxedValue = value;
-                entry.ConfigFile.SaveOnConfigSet = save;
-            }
         }
     }
 
