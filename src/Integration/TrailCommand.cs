@@ -23,15 +23,16 @@ namespace Footpath.Integration
             if (player == null) return;
             var pos = player.transform.position;
             var a = args.Args;
+            int radius = 1;
             if (a.Length == 1)
             {
                 args.Context.AddString(TrailZone.DebugInfo(pos));
                 args.Context.AddString(GrassLayer.DebugBlades(pos, 2f));
                 args.Context.AddString(TrailMarks.DebugState());
             }
-            else if (a[1] == "wear" && a.Length <= 4 && Number(a, 2, out float wear) && (a.Length == 3 || int.TryParse(a[3], out _)))
+            else if (a[1] == "wear" && a.Length <= 4 && Number(a, 2, out float wear) && (a.Length == 3 || int.TryParse(a[3], out radius)))
             {
-                int count = TrailZone.DebugSetWear(pos, wear, a.Length == 4 ? int.Parse(a[3]) : 1);
+                int count = TrailZone.DebugSetWear(pos, wear, radius);
                 // The prints follow at once rather than at their next scheduled rebuild.
                 TrailMarks.Refresh();
                 args.Context.AddString($"Abnutzung {wear:0.00} in {count} Punkten gesetzt.");

@@ -4,7 +4,6 @@
 // rules the project asks about (the Deep North, water, wards, no-build locations, days).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
