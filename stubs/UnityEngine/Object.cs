@@ -89,6 +89,9 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            // Components a type requires come first, as the engine adds them with it.
+            foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(need.m_Type0) == null) AddComponent(need.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             c.name = name;
@@ -124,6 +127,13 @@ namespace UnityEngine
             }
             return default;
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
 
     public partial class Component : Object

@@ -4,8 +4,6 @@
 // counted. While the system plays they age with Time.time, move by their velocity and die when
 // their lifetime is over; the system catches up on the time passed whenever it is touched, as
 // the engine would have simulated it frame by frame. Nothing is drawn.
-// The engine adds the renderer together with the system; AddComponent here runs nothing for a
-// plain Component, so the system adds it the first time it is touched.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -14,6 +12,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         public struct Particle
@@ -117,12 +116,6 @@ namespace UnityEngine
         }
 
         private void Touch()
-        {
-            if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
-            CatchUp();
-        }
-
-        private void CatchUp()
         {
             float dt = Time.time - _simulatedTo;
             _simulatedTo = Time.time;
