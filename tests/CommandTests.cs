@@ -20,7 +20,7 @@ public class CommandTests
 
         console.TryRunCommand("footpath days 2");
         Assert.Equal("1 Zonen um 2 Tage weitergestellt.", console.m_chatBuffer.Last());
-        foreach (var bad in new[] { "footpath wear x", "footpath days", "footpath wear 0.5 r", "footpath grow" })
+        foreach (var bad in new[] { "footpath wear x", "footpath wear NaN 1", "footpath days", "footpath wear 0.5 r", "footpath grow" })
         {
             console.TryRunCommand(bad);
             Assert.StartsWith("Aufruf: footpath", console.m_chatBuffer.Last());

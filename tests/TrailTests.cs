@@ -129,6 +129,21 @@ public class TrailTests
         Assert.Equal(0.25f, Wear(11f, 0f), 2);
     }
 
+    // J4: a ride buffers more cells than one packet holds before the zone exists; all of them
+    // arrive once it is created, the ride's end as well as its start.
+    [Fact]
+    public void StepsBufferedPastOnePacketAllArrive()
+    {
+        Start(compiler: false, x: -20f);
+        var mount = GameWorld.SpawnMount(-20f, 0f, 1.6f, _player).GetCharacter();
+        mount.m_walkSpeed = 4f;
+        GameWorld.Walk(mount, 20f, 0f);
+        GameWorld.Wait(14f);
+
+        Assert.Equal(0.25f, Wear(-19f, 0f), 2);
+        Assert.Equal(0.25f, Wear(19f, 0f), 2);
+    }
+
     // J5: the owner saves the grid on the compiler's ZDO; a new TrailZone on that ZDO reads it back.
     [Fact]
     public void SavedGridIsReadBackByANewTrailZone()

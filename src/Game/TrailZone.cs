@@ -17,8 +17,8 @@ namespace Footpath.Game
   internal sealed class TrailZone : MonoBehaviour
   {
     /// <summary>
-    /// Both sender and receiver cap a packet at this many cells, so a packet claiming more is read
-    /// only up to this count.
+    /// Both sender and receiver cap a packet at this many cells: the sender splits longer lists,
+    /// and a packet claiming more is read only up to this count.
     /// </summary>
     private const int MaxPerPacket = 120;
 
@@ -255,7 +255,7 @@ namespace Footpath.Game
     {
       if (cells.Count == 0 || _nview == null || !_nview.IsValid()) return;
       var pkg = new ZPackage();
-      // Cells beyond MaxPerPacket are dropped, not sent in a second packet.
+      // Cells beyond MaxPerPacket go out in further packets, so none is dropped.
       int n = Math.Min(cells.Count, MaxPerPacket);
       pkg.Write(n);
       for (int k = 0; k < n; k++)
@@ -265,6 +265,7 @@ namespace Footpath.Game
         pkg.Write((byte)Mathf.Clamp(Mathf.RoundToInt(cells[k].Item2 * 100f), 0, 100));
       }
       _nview.InvokeRPC("Footpath_Steps", pkg);
+      if (cells.Count > n) SendSteps(cells.GetRange(n, cells.Count - n));
     }
 
     private void RPC_Steps(long sender, ZPackage pkg)
@@ -300,10 +301,8 @@ namespace Footpath.Game
     {
       // The owner gets real steps through RPC_Steps, so it never predicts.
       if (IsOwner || cells.Count == 0) return;
-      int n = System.Math.Min(cells.Count, MaxPerPacket);
-      for (int k = 0; k < n; k++)
+      foreach (var (i, r) in cells)
       {
-        var (i, r) = cells[k];
         if (i < 0 || i >= CellGrid.Count || r <= 0f) continue;
         if (!PaintDecision.CanCredit(Grid, i)) continue;
         // Rounded to hundredths the same way SendSteps sends it.

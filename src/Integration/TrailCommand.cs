@@ -49,7 +49,7 @@ namespace Footpath.Integration
         private static bool Number(string[] args, int index, out float value)
         {
             value = 0f;
-            return index < args.Length && float.TryParse(args[index], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            return index < args.Length && float.TryParse(args[index], NumberStyles.Float, CultureInfo.InvariantCulture, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
         }
     }
 }
