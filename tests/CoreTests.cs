@@ -419,7 +419,7 @@ public class CoreTests
 
     [Theory]
     [InlineData(-0.1f, 0f)]
-    [InlineData(0.125f, 35f)]
+    [InlineData(0.25f, 35f)]    // one ordinary step from zero tilts half way
     [InlineData(0.9f, 70f)]
     public void WearModel_TiltDegLinearToFull(float w, float expected)
         => Assert.Equal(expected, WearModel.TiltDeg(w), 4);

@@ -97,7 +97,7 @@ public class GrassTests : IDisposable
 
         GameWorld.Wait(3f); // the walk's last steps are credited
         var at = new Vector3(blade.M.m03, 0f, blade.M.m23);
-        TrailZone.DebugSetWear(at, 0.1f, 4);
+        TrailZone.DebugSetWear(at, 0.2f, 4);
         GameWorld.Wait(30f);
         float recovering = TiltNow(blade);
         GameWorld.Wait(100f);

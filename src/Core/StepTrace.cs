@@ -156,8 +156,8 @@ namespace Footpath.Core
         public const float TiltMaxDeg = 70f;
 
         // Past this much wear the tilt is at its maximum. Linear, so a single ordinary step tilts grass gently
-        // and a busy path tilts it flat.
-        public const float TiltFullW = 0.25f;
+        // and a busy path tilts it flat just where its paint turns the ground cleared (ClearedR).
+        public const float TiltFullW = 0.5f;
 
         public static float Grow(float w, float weight) => Clamp01(w + GrowthRate * weight * (1f - w));
         /// <summary>
