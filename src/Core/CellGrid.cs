@@ -11,10 +11,7 @@ namespace Footpath.Core
   public sealed class CellGrid
   {
     public const int Size = 65;
-    /// <summary>
-    /// Equals Size * Size.
-    /// </summary>
-    public const int Count = 4225;
+    public const int Count = Size * Size;
     public const byte FormatVersion = 2;
     private const int DayShift = 2;
     /// <summary>

@@ -25,9 +25,9 @@ namespace Footpath.Core
     public static bool InZone(float x, float z, int zoneX, int zoneZ)
     {
       // The zone is centred at zoneX * 64, so reach is 36 m on each axis.
-      float reach = 32f + ZoneMargin;
-      return Math.Abs(x - zoneX * 64) <= reach
-          && Math.Abs(z - zoneZ * 64) <= reach;
+      float reach = ZoneCells.Half + ZoneMargin;
+      return Math.Abs(x - zoneX * ZoneCells.ZoneSize) <= reach
+          && Math.Abs(z - zoneZ * ZoneCells.ZoneSize) <= reach;
     }
   }
 }

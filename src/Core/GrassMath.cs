@@ -50,7 +50,7 @@ namespace Footpath.Core
         public static float DisplayAngle(float persistentDeg, float fresh)
         {
             // Example: a stored angle of 10 with fresh 0.5 gives 10 + 60·0.5 = 40 degrees.
-            return persistentDeg + (70f - persistentDeg) * Clamp01(fresh);
+            return persistentDeg + (WearModel.TiltMaxDeg - persistentDeg) * Clamp01(fresh);
         }
 
         // One persisted angle may change by at most maxStep per call; a large change is spread over several
@@ -184,14 +184,14 @@ namespace Footpath.Core
         /// </summary>
         public static float NextWriteAge(float persistentDeg, float fresh)
         {
-            var towardTarget = 70f - persistentDeg;
+            var towardTarget = WearModel.TiltMaxDeg - persistentDeg;
             var apparent = towardTarget * Clamp01(fresh);
             if (towardTarget <= 0f || apparent - WriteStepDeg <= 0f) return float.PositiveInfinity;
             return -RecoverySec / 3f * (float)Math.Log((apparent - WriteStepDeg) / towardTarget);
         }
 
         // Blades lay over from the base: the scale drops by up to SquashMax as the tilt reaches 70 degrees.
-        public static float SquashScale(float tiltDeg) => 1f - SquashMax * Clamp01(tiltDeg / 70f);
+        public static float SquashScale(float tiltDeg) => 1f - SquashMax * Clamp01(tiltDeg / WearModel.TiltMaxDeg);
 
         static float Clamp01(float v) => v < 0f ? 0f : (v > 1f ? 1f : v);
     }
@@ -250,7 +250,7 @@ namespace Footpath.Core
         /// </summary>
         public static int Classify(float w0, float[] plus, float[] minus)
         {
-            var best = -1;
+            var best = None;
             var least = -MinCurvature;
             var across = 0f;
             for (var d = 0; d < 4; d++)
