@@ -164,7 +164,7 @@ namespace Footpath.Game
         private void TryCreate((int, int) zone, Player local)
         {
             // Zone (2, -1) gives (128, 0, -64).
-            var center = new Vector3(zone.Item1 * 64, 0f, zone.Item2 * 64);
+            var center = new Vector3(zone.Item1 * ZoneCells.ZoneSize, 0f, zone.Item2 * ZoneCells.ZoneSize);
             var hm = Heightmap.FindHeightmap(center);
             bool ready = !local.IsTeleporting() && ZNetScene.instance.IsAreaReady(center) && hm != null
                          && TerrainComp.FindTerrainCompiler(center) == null; // no compiler exists there yet

@@ -56,7 +56,7 @@ namespace Footpath.Game
     // ---- reading -------------------------------------------------------------
 
     /// <summary>Wear of cell c, whichever zone holds it.</summary>
-    internal static float WearAt(Core.Cell c)
+    internal static float WearAt(Cell c)
     {
       ZoneCells.Primary(c, out int zx, out int zz, out int i);
       var zone = FindCached(zx, zz);
@@ -79,14 +79,14 @@ namespace Footpath.Game
     /// <summary>
     /// True only when the cell's primary zone is a different zone that is currently loaded.
     /// </summary>
-    internal static bool HasPrimaryElsewhere(TrailZone zone, UnityEngine.Vector3 cellWorld)
+    internal static bool HasPrimaryElsewhere(TrailZone zone, Vector3 cellWorld)
     {
-      ZoneCells.Primary(Core.Cell.FromWorld(cellWorld.x, cellWorld.z), out int zx, out int zz, out _);
+      ZoneCells.Primary(Cell.FromWorld(cellWorld.x, cellWorld.z), out int zx, out int zz, out _);
       if (zx == zone.Zone.x && zz == zone.Zone.y) return false;
       return FindCached(zx, zz) != null;
     }
 
-    internal static System.Collections.Generic.IReadOnlyList<TrailZone> Loaded => All;
+    internal static IReadOnlyList<TrailZone> Loaded => All;
     /// <summary>Bumped when wear changes visibly; read by the grass instead of rescanning every zone's cells.</summary>
     internal int WearVersion { get; private set; }
     public static TrailZone Of(TerrainComp tc) => tc != null ? tc.GetComponent<TrailZone>() : null;
@@ -110,7 +110,7 @@ namespace Footpath.Game
       Zone = ZoneSystem.GetZone(transform.position);
       All.Add(this);
       // Registered on every client; only the owner applies the steps.
-      if (_nview != null && _nview.IsValid()) _nview.Register<ZPackage>("Footpath_Steps", RPC_Steps);
+      if (_nview != null && _nview.IsValid()) _nview.Register<ZPackage>(TrailKeys.StepsRpc, RPC_Steps);
       LoadFromZdo();
       SyncLastTcData();
     }
@@ -144,7 +144,7 @@ namespace Footpath.Game
     private void NotifyIfTiltChanged(int i)
     {
       float t = WearModel.TiltDeg(Grid.Wear[i]);
-      if (System.Math.Abs(t - _notifiedTilt[i]) < 1f
+      if (Math.Abs(t - _notifiedTilt[i]) < 1f
        && (t == 0f) == (_notifiedTilt[i] == 0f)) return;
       _notifiedTilt[i] = t;
       GrassLayer.OnWearChanged(this, i);
@@ -202,7 +202,8 @@ namespace Footpath.Game
     }
 
     /// <summary>World-space centre of cell i.</summary>
-    internal Vector3 CellWorld(int i) => new Vector3(Zone.x * 64 + (i % 65 - 32), 0f, Zone.y * 64 + (i / 65 - 32));
+    internal Vector3 CellWorld(int i) => new Vector3(Zone.x * ZoneCells.ZoneSize + (i % CellGrid.Size - ZoneCells.Half), 0f,
+      Zone.y * ZoneCells.ZoneSize + (i / CellGrid.Size - ZoneCells.Half));
 
     internal bool HasAnyWear()
     {
@@ -264,7 +265,7 @@ namespace Footpath.Game
         // Strength is sent in hundredths, for example 0.337 becomes 34.
         pkg.Write((byte)Mathf.Clamp(Mathf.RoundToInt(cells[k].Item2 * 100f), 0, 100));
       }
-      _nview.InvokeRPC("Footpath_Steps", pkg);
+      _nview.InvokeRPC(TrailKeys.StepsRpc, pkg);
       if (cells.Count > n) SendSteps(cells.GetRange(n, cells.Count - n));
     }
 
@@ -285,9 +286,9 @@ namespace Footpath.Game
         // A byte above 100 gives r > 1 and is dropped, as is zero strength.
         if (i < 0 || i >= CellGrid.Count || r <= 0f || r > 1f) continue;
         if (!PaintDecision.CanCredit(Grid, i)) continue;
-        float result = TrailRules.Credit(Grid, i, r, today);
+        float before = TrailRules.Credit(Grid, i, r, today);
         // Visible wear makes the next paint pass save even when it finds nothing to paint.
-        if (result < 0.25f) _visibleWear = true;
+        if (before < 0.25f) _visibleWear = true;
         _unsavedWear = true;
         NotifyWear(i);
       }
@@ -432,7 +433,7 @@ namespace Footpath.Game
       _seenRevision = zdo.DataRevision;
       _unsavedWear = false;
       _visibleWear = false;
-      _nextWearSave = Time.time + 60f;
+      _nextWearSave = Time.time + (float)PaintScheduler.WearOnlyInterval;
     }
 
     private void SaveWearOnly(ZDO zdo)
@@ -445,7 +446,7 @@ namespace Footpath.Game
       _seenRevision = zdo.DataRevision;
       _unsavedWear = false;
       _visibleWear = false;
-      _nextWearSave = Time.time + 60f;
+      _nextWearSave = Time.time + (float)PaintScheduler.WearOnlyInterval;
     }
 
     private void WriteKeys(ZDO zdo)
@@ -453,21 +454,21 @@ namespace Footpath.Game
       zdo.Set(TrailKeys.Cells, Grid.Serialize());
       zdo.Set(TrailKeys.Time, Grid.TimeMs);
       // Writes the version key only when it differs.
-      if (zdo.GetInt(TrailKeys.Ver, 0) != 2) zdo.Set(TrailKeys.Ver, 2, false);
+      if (zdo.GetInt(TrailKeys.Ver, 0) != TrailKeys.FormatVersion) zdo.Set(TrailKeys.Ver, TrailKeys.FormatVersion, false);
     }
 
     /// <summary>Cells in the Deep North or on lava are never painted.</summary>
     private bool Blocked(Vector3 origin, int x, int z)
     {
       // Grid x and z run from -32 to +32 around the zone origin.
-      float wx = origin.x + (x - 32);
-      float wz = origin.z + (z - 32);
+      float wx = origin.x + (x - ZoneCells.Half);
+      float wz = origin.z + (z - ZoneCells.Half);
       if (WorldGenerator.IsDeepnorth(wx, wz)) return true;
       return _tc.m_hmap.IsLava(new Vector3(wx, origin.y, wz), 0.6f);
     }
 
     private static (float, float) WorldXZ(Vector3 origin, int width, int i)
-      => (origin.x + (i % width - 32), origin.z + (i / width - 32));
+      => (origin.x + (i % width - ZoneCells.Half), origin.z + (i / width - ZoneCells.Half));
 
     // ---- debugging -----------------------------------------------------------
 
@@ -475,7 +476,7 @@ namespace Footpath.Game
     {
       var sb = new StringBuilder();
       // A cell on a zone border can belong to several zones, and each is listed.
-      foreach (var (zx, zz, i) in ZoneCells.Map(Core.Cell.FromWorld(p.x, p.z)))
+      foreach (var (zx, zz, i) in ZoneCells.Map(Cell.FromWorld(p.x, p.z)))
       {
         var zone = Find(zx, zz);
         if (zone == null)
@@ -497,14 +498,14 @@ namespace Footpath.Game
     internal static int DebugSetWear(Vector3 p, float w, int radius)
     {
       int count = 0;
-      Core.Cell centre = Core.Cell.FromWorld(p.x, p.z);
+      Cell centre = Cell.FromWorld(p.x, p.z);
       for (int dz = -radius; dz <= radius; dz++)
       {
         for (int dx = -radius; dx <= radius; dx++)
         {
           // Disc includes its rim.
           if (dx * dx + dz * dz > radius * radius) continue;
-          foreach (var (zx, zz, i) in ZoneCells.Map(new Core.Cell(centre.X + dx, centre.Z + dz)))
+          foreach (var (zx, zz, i) in ZoneCells.Map(new Cell(centre.X + dx, centre.Z + dz)))
           {
             var zone = Find(zx, zz);
             // Only owned copies are changed, since only the owner saves.
