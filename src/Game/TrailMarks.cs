@@ -36,7 +36,7 @@ namespace Footpath.Game
         /// <summary>
         /// Vertex index i is z * 65 + x; 64 is the last row and column.
         /// </summary>
-        private const int Size = 65; // vertices per zone side
+        private const int Size = CellGrid.Size; // vertices per zone side
 
         private sealed class ZoneMarks
         {
@@ -176,8 +176,8 @@ namespace Footpath.Game
             for (int i = 0; i < wear.Length; i++)
             {
                 float value = wear[i];
-                // Wear below 0.18 never gives a print.
-                if (value < 0.18f) continue;
+                // Wear below ThinFromW never gives a print.
+                if (value < MarkLayout.ThinFromW) continue;
                 var cell = zone.CellWorld(i);
                 if (!MarkLayout.Present(value, cell.x, cell.z)) continue;
                 // Index 130 gives x = 0, z = 2.
@@ -189,10 +189,10 @@ namespace Footpath.Game
                     Minus[d] = WearNear(zone, x, z, -MarkLayout.DirX[d], -MarkLayout.DirZ[d]);
                 }
                 int kind = MarkLayout.Classify(value, Plus, Minus);
-                if (kind == -1) continue;
+                if (kind == MarkLayout.None) continue;
                 // AreaJitter doubles as the threshold: patch cells are kept only when their hash
                 // lies below it.
-                if (kind == 4 && WearModel.Hash01(cell.x, cell.z) >= AreaJitter) continue; // spotty patch
+                if (kind == MarkLayout.Area && WearModel.Hash01(cell.x, cell.z) >= AreaJitter) continue; // spotty patch
                 var key = Cell.FromWorld(cell.x, cell.z);
                 if (TrailPrints.HasLivePrintNear(key)) continue; // fading live print: new prints step around it
                 // Probed once per vertex and cached, including misses.
@@ -203,7 +203,7 @@ namespace Footpath.Game
                 // Scales a hash in 0..1 to -1..1.
                 float jx = WearModel.Hash01(cell.x + 0.11f, cell.z + 0.73f) * 2f - 1f;
                 float px, pz, angle;
-                if (kind == 4)
+                if (kind == MarkLayout.Area)
                 {
                     px = jx * AreaJitter;
                     pz = (WearModel.Hash01(cell.x - 0.47f, cell.z - 0.29f) * 2f - 1f) * AreaJitter;
