@@ -465,11 +465,11 @@ namespace Footpath.Game
             // Brings any heading into [0, 360). For example -90 becomes 270, and 450 becomes 90.
             float heading = (press.Heading % 360f + 360f) % 360f;
             float headingRad = heading * Mathf.Deg2Rad;
-            // Headings run from +z toward +x, as in HeadingOf. (sideX, sideZ) = (sin h, cos h)
-            // points along the heading, and (along, lateral) = (cos h, -sin h) lies at right
+            // Headings run from +z toward +x, as in HeadingOf. (aheadX, aheadZ) = (sin h, cos h)
+            // points along the heading, and (sideX, sideZ) = (cos h, -sin h) lies at right
             // angles to it.
-            float along = Mathf.Cos(headingRad), lateral = -Mathf.Sin(headingRad);
-            float sideX = -lateral, sideZ = along;
+            float sideX = Mathf.Cos(headingRad), sideZ = -Mathf.Sin(headingRad);
+            float aheadX = -sideZ, aheadZ = sideX;
 
             for (int pz = min.y; pz <= max.y; pz++)
             {
@@ -507,10 +507,10 @@ namespace Footpath.Game
                                     }
 
                                     float blade = (GrassMath.OutwardHeading(heading,
-                                        dx * along + dz * lateral, radius)
+                                        dx * sideX + dz * sideZ, radius)
                                         + GrassMath.HeadingJitter(set.Original[i].m03, set.Original[i].m23)) % 360f;
                                     if (blade < 0f) blade += 360f;
-                                    float fallShare = GrassMath.FallShare(dx * sideX + dz * sideZ, radius) * GrassMath.LateralShare(dx * along + dz * lateral, radius);
+                                    float fallShare = GrassMath.FallShare(dx * aheadX + dz * aheadZ, radius) * GrassMath.LateralShare(dx * sideX + dz * sideZ, radius);
                                     // A full contact bends a blade to 70 degrees; a partial one
                                     // bends it in proportion.
                                     float target = 70f * fallShare;
