@@ -513,7 +513,7 @@ namespace Footpath.Game
                                     float fallShare = GrassMath.FallShare(dx * aheadX + dz * aheadZ, radius) * GrassMath.LateralShare(dx * sideX + dz * sideZ, radius);
                                     // A full contact bends a blade to 70 degrees; a partial one
                                     // bends it in proportion.
-                                    float target = 70f * fallShare;
+                                    float target = WearModel.TiltMaxDeg * fallShare;
                                     bool turned = Mathf.Abs(Mathf.DeltaAngle(set.Heading[i], blade)) > RewriteHeadingDeg;
 
                                     // Only a blade that is settled, not turned and already at
@@ -809,10 +809,10 @@ namespace Footpath.Game
             // Sub-steps of at most 1/60 s, capped at eight. At dt = 0.05 that is 3 steps of 0.0167
             // s. At dt = 0.2 the cap gives 8 steps of 0.025 s, so a long frame takes coarser steps
             // rather than more of them.
-            int steps = Mathf.Min(8, Mathf.CeilToInt(dt / (1f / 60f)));
+            int steps = Mathf.Min(8, Mathf.CeilToInt(dt / GrassMath.FallMaxStep));
             float step = dt / steps;
-            float settle = RelaxInterval;
-            float settleSpeed = 9f;
+            float settle = GrassMath.FallRestDeg * GrassMath.FallRestDeg;
+            float settleSpeed = GrassMath.FallRestDegPerSec * GrassMath.FallRestDegPerSec;
 
             // Walks backwards because RemoveFall pulls the last entry into slot f. That entry has
             // already been stepped this frame, so no fall is stepped twice or skipped.
@@ -846,7 +846,7 @@ namespace Footpath.Game
                 // The tilt vector's length is the angle, capped at 80 degrees. Its direction is
                 // the heading. Near zero length the direction is meaningless, so the walk heading
                 // is kept instead.
-                float angle = Mathf.Min(80f, Mathf.Sqrt(px * px + pz * pz));
+                float angle = Mathf.Min(GrassMath.FallMaxDeg, Mathf.Sqrt(px * px + pz * pz));
                 float heading = angle > 0.01f
                     ? Mathf.Atan2(px, pz) * Mathf.Rad2Deg
                     : set.WalkHeading[fall.Blade];
@@ -892,8 +892,8 @@ namespace Footpath.Game
             _dead.Clear();
             // Per pass: 14 × 0.25 = 3.5 degrees of tilt, which is 14 degrees per second. The scale
             // changes by 0.25 / 1.5 per pass, so a full fade takes 1.5 s or six passes.
-            float approach = 14f * dt;
-            float fade = dt / 1.5f;
+            float approach = GrassMath.ApproachDegPerSec * dt;
+            float fade = dt / GrassMath.ShrinkSec;
 
             // Every set's active blades are visited; patches holding a set
             // that is no longer alive are retired afterwards.
@@ -954,7 +954,7 @@ namespace Footpath.Game
                         // Renderer writes happen only for a change of at least a degree, a scale
                         // change or the final snap to the wear tilt. Smaller steps pile up in the
                         // spring state until they pass the threshold.
-                        if (Mathf.Abs(angle - set.Angle[i]) >= 1f || newScale != set.Scale[i]
+                        if (Mathf.Abs(angle - set.Angle[i]) >= GrassMath.WriteStepDeg || newScale != set.Scale[i]
                             || (settled && angle != set.Angle[i]))
                         {
                             set.Write(i, angle, set.HeadingOf(i), newScale);
