@@ -168,7 +168,7 @@ namespace Footpath.Game
             Angle[i] = angle; Heading[i] = heading; Scale[i] = scale;
             // Scale about the original base: blades are authored with their
             // base at the origin, so scaling before the transform keeps it put.
-            var touched = Original[i];
+            var original = Original[i];
             Matrix4x4 m;
             if (Flat)
             {
@@ -176,12 +176,12 @@ namespace Footpath.Game
                 float s = scale;
                 // A near-zero angle at full scale reuses the original matrix unchanged. Otherwise
                 // only the height is squashed by SquashScale(angle).
-                m = angle < 0.01f && s >= 0.999f ? touched
-                    : touched * Matrix4x4.Scale(new Vector3(s, s * GrassMath.SquashScale(angle), s));
+                m = angle < 0.01f && s >= 0.999f ? original
+                    : original * Matrix4x4.Scale(new Vector3(s, s * GrassMath.SquashScale(angle), s));
             }
             else
             {
-                m = scale >= 0.999f ? touched : touched * Matrix4x4.Scale(new Vector3(scale, scale, scale));
+                m = scale >= 0.999f ? original : original * Matrix4x4.Scale(new Vector3(scale, scale, scale));
                 if (angle >= 0.01f)
                 {
                     float azimuth = heading * Mathf.Deg2Rad;
@@ -199,7 +199,7 @@ namespace Footpath.Game
                     m = rot * m;
                     // Left-multiplying by rot also rotates the translation, so the original base
                     // position is put back afterwards.
-                    m.SetColumn(3, touched.GetColumn(3));
+                    m.SetColumn(3, original.GetColumn(3));
                 }
             }
             // Writes into the renderer's live instance buffer. Nothing else keeps the matrix.

@@ -38,10 +38,10 @@ namespace Footpath.Game
 
             // The player is always added, so its Id stays present. It is just marked invalid while
             // dead, attached, flying, teleporting, swimming or off the heightmap.
-            bool lv = !local.IsDead() && !local.IsAttached() && !local.IsDebugFlying()
+            bool localValid = !local.IsDead() && !local.IsAttached() && !local.IsDebugFlying()
                 && !local.IsTeleporting() && !local.IsSwimming() && local.IsOnHeightmap();
             // A half-width of 1 adds one cell on each side of the player's cell.
-            output.Add(new Emitter(local.GetInstanceID(), local.transform.position, Direction(local), 1, lv));
+            output.Add(new Emitter(local.GetInstanceID(), local.transform.position, Direction(local), 1, localValid));
 
             var saddle = local.GetDoodadController() as Sadle;
             // The cast to object compares the reference itself, bypassing Unity's overloaded null
@@ -49,10 +49,10 @@ namespace Footpath.Game
             Character riding = (object)saddle != null ? saddle.GetCharacter() : null;
             if (riding != null)
             {
-                bool hv = !riding.IsDead() && !riding.IsSwimming() && riding.IsOnHeightmap()
+                bool ridingValid = !riding.IsDead() && !riding.IsSwimming() && riding.IsOnHeightmap()
                     && !local.IsTeleporting();
                 output.Add(new Emitter(riding.GetInstanceID(), riding.transform.position, Direction(riding),
-                    Bundling.MountHalfWidth(riding.GetRadius()), hv));
+                    Bundling.MountHalfWidth(riding.GetRadius()), ridingValid));
             }
 
             foreach (var vagon in Vagon.m_instances)

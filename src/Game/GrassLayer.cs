@@ -1074,7 +1074,7 @@ namespace Footpath.Game
             Vector3 centre = camera.transform.position;
             float max2 = maxDistance * maxDistance;
 
-            Character abord = null;
+            Character riding = null;
 
             if (local != null)
             {
@@ -1099,7 +1099,7 @@ namespace Footpath.Game
                 // The character the local player rides is kept, so the creature pass and the cart
                 // checks below leave it out.
                 Sadle own = local.GetDoodadController() as Sadle;
-                abord = own != null ? own.GetCharacter() : null;
+                riding = own != null ? own.GetCharacter() : null;
             }
 
             foreach (Player player in Player.GetAllPlayers())
@@ -1123,7 +1123,7 @@ namespace Footpath.Game
             {
                 // Players are handled in the pass above. The local player's own mount is left out
                 // here.
-                if (creature == null || creature is Player || creature == abord)
+                if (creature == null || creature is Player || creature == riding)
                 {
                     continue;
                 }
@@ -1162,7 +1162,7 @@ namespace Footpath.Game
                 }
 
                 // A cart pulled by the local player's mount is skipped too.
-                if (abord != null && vagon.IsAttached(abord))
+                if (riding != null && vagon.IsAttached(riding))
                 {
                     continue;
                 }
@@ -1207,7 +1207,7 @@ namespace Footpath.Game
         /// </summary>
         private static Sadle SaddleOf(Character c)
         {
-            if (!Saddles.TryGetValue(c, out Sadle sadle))
+            if (!Saddles.TryGetValue(c, out Sadle saddle))
             {
                 // The whole cache is dropped at once, and each creature is searched again on its
                 // next visit.
@@ -1218,10 +1218,10 @@ namespace Footpath.Game
 
                 // A missing saddle is cached too, as null, so creatures without one are not
                 // searched again. Passing true also finds saddles on inactive children.
-                Saddles[c] = sadle = c.GetComponentInChildren<Sadle>(true);
+                Saddles[c] = saddle = c.GetComponentInChildren<Sadle>(true);
             }
 
-            return sadle;
+            return saddle;
         }
 
         /// <summary>
