@@ -137,7 +137,7 @@ namespace Footpath.Game
 
         /// The cell under this blade's base.
         public Cell ClearCell(int i) {
-            return new Cell((int)System.Math.Floor(Original[i].m03), (int)System.Math.Floor(Original[i].m23)); }
+            return new Cell((int)Math.Floor(Original[i].m03), (int)Math.Floor(Original[i].m23)); }
 
         /// The wear under an actual base, not the cell's corner: two bases in one
         /// cell must not stand exactly equally.
@@ -147,7 +147,7 @@ namespace Footpath.Game
             // 7.5) blends cells (3,7), (4,7), (3,8) and (4,8) with fractions 0.25 across and 0.5
             // along.
             float x = Original[i].m03, z = Original[i].m23;
-            int x0 = (int)System.Math.Floor(x), z0 = (int)System.Math.Floor(z);
+            int x0 = (int)Math.Floor(x), z0 = (int)Math.Floor(z);
             return GrassMath.Bilinear(TrailZone.WearAt(new Cell(x0, z0)),
                 TrailZone.WearAt(new Cell(x0 + 1, z0)), TrailZone.WearAt(new Cell(x0, z0 + 1)),
                 TrailZone.WearAt(new Cell(x0 + 1, z0 + 1)), x - x0, z - z0);
@@ -173,11 +173,10 @@ namespace Footpath.Game
             if (Flat)
             {
                 // Flat blades are squashed rather than tilted.
-                float s = scale;
                 // A near-zero angle at full scale reuses the original matrix unchanged. Otherwise
                 // only the height is squashed by SquashScale(angle).
-                m = angle < 0.01f && s >= 0.999f ? original
-                    : original * Matrix4x4.Scale(new Vector3(s, s * GrassMath.SquashScale(angle), s));
+                m = angle < 0.01f && scale >= 0.999f ? original
+                    : original * Matrix4x4.Scale(new Vector3(scale, scale * GrassMath.SquashScale(angle), scale));
             }
             else
             {

@@ -75,7 +75,7 @@ namespace Footpath.Game
             }
         }
 
-        internal static bool OnTerrain(Vector3 pos) { RaycastHit hit; return TerrainHit(pos, out hit); }
+        internal static bool OnTerrain(Vector3 pos) => TerrainHit(pos, out _);
         internal static bool TerrainHit(Vector3 pos, out RaycastHit hit)
         {
             hit = new RaycastHit();

@@ -413,14 +413,14 @@ namespace Footpath.Game
                 return;
             }
 
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
 
             // Falling blades are integrated every frame, outside the throttle
             // below, so a lowered frame rate stretches a blade's fall rather
             // than breaking its balance.
             if (Falls.Count > 0)
             {
-                StepFalls(UnityEngine.Time.deltaTime);
+                StepFalls(Time.deltaTime);
             }
 
             if (now >= _nextLive)

@@ -171,7 +171,6 @@ namespace Footpath.Game
 
             const int Width = Size - 1;
             var tint = TrailPrints.CurrentTint;
-            float minSize = TrailPrints.SizeMin, maxSize = TrailPrints.SizeMax;
             var wear = zone.Grid.Wear;
             for (int i = 0; i < wear.Length; i++)
             {
@@ -227,8 +226,7 @@ namespace Footpath.Game
                 // The height change keeps the offset on the ground's tangent plane (n·offset = 0).
                 // It is skipped when normal.y is 0.1 or less, where the division would blow up.
                 Vector3 center = ground.Pos + new Vector3(px, normal.y > 0.1f ? -(normal.x * px + normal.z * pz) / normal.y : 0f, pz);
-                var color = tint;
-                float size = Mathf.Lerp(minSize, maxSize, WearModel.Hash01(cell.x - 0.83f, cell.z + 0.19f));
+                float size = Mathf.Lerp(TrailPrints.SizeMin, TrailPrints.SizeMax, WearModel.Hash01(cell.x - 0.83f, cell.z + 0.19f));
 
                 float spin = angle * Mathf.Deg2Rad;
                 var down = new Vector3(-Mathf.Sin(spin), 0f, -Mathf.Cos(spin));
@@ -243,7 +241,7 @@ namespace Footpath.Game
                         rotation3D = euler,
                         velocity = -normal * 0.001f,
                         startSize3D = Parts[p].size,
-                        startColor = color,
+                        startColor = tint,
                         startLifetime = Lifetime,
                         remainingLifetime = Lifetime,
                         randomSeed = (uint)unchecked((i * 2 + p) * 2654435761L),

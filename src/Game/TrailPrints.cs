@@ -26,9 +26,7 @@ namespace Footpath.Game
         private const int MaxLive = 1000;
 
         // Dark earth, half see-through, so the ground shows through a print.
-        private static readonly Color32 Tint = new Color32(62, 46, 34, 150);
-
-        public static Color32 CurrentTint => Tint;
+        public static readonly Color32 CurrentTint = new Color32(62, 46, 34, 150);
 
         /// <summary>
         /// Bumped on every new and every expired live print; TrailMarks rebuilds a zone when the
