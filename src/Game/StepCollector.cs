@@ -7,9 +7,9 @@ using UnityEngine;
 
 namespace Footpath.Game
 {
-    // Takes the step traffic of the local player and every buddy, hands it over by route
-    // connection to the zone owning each cell, and decides when nobody needs that zone
-    // and where the next one is created.
+    // Takes the steps of the local player and of what it rides or pulls, sends them to the
+    // owner of the zone holding each cell, and decides when this client creates a zone that
+    // has no owner yet.
     internal sealed class StepCollector : MonoBehaviour
     {
         /// <summary>
