@@ -3,7 +3,7 @@ using Xunit;
 
 public class CommandTests
 {
-    // J12: the console command joins the debug functions: wear set around the player is what the
+    // The console command joins the debug functions: wear set around the player is what the
     // report then shows, and an unreadable number or word answers with the usage line.
     [Fact]
     public void FootpathCommandSetsAndReportsWear()

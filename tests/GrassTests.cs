@@ -1,5 +1,5 @@
 /*
- * J9 grass and J10 permanent prints, through the plug-in as the loader puts it up: the stand-in
+ * Grass and permanent prints, through the plug-in as the loader puts it up: the stand-in
  * clutter system grows "grass(Clone)" patches around the camera, the patched GenerateVegPatch hands
  * them to GrassLayer, and TrailMarks fills its "Footpath_Marks" particle system.
  */
@@ -49,7 +49,7 @@ public class GrassTests : IDisposable
             .Where(m => near == null || Vector3.Distance(new Vector3(m.position.x, 0f, m.position.z), near.Value) < 3f).ToArray();
     }
 
-    // J9: a patch grown over worn ground shows the settled tilt of the wear at once; a
+    // A patch grown over worn ground shows the settled tilt of the wear at once; a
     // clutter type that also grows on cleared ground is left alone, and a patch with no wear under
     // it gets no sets.
     [Fact]
@@ -73,7 +73,7 @@ public class GrassTests : IDisposable
         Assert.StartsWith("Keine erfassten Halme", GrassLayer.DebugBlades(new Vector3(-25f, 0f, -25f), 5f));
     }
 
-    // J9: walking through grass springs a blade down over many frames; it then recovers toward
+    // Walking through grass springs a blade down over many frames; it then recovers toward
     // the tilt of the wear under it, ending where a freshly grown blade on that wear stands.
     [Fact]
     public void WalkingPressesBladesWhichRecoverToWearTilt()
@@ -109,7 +109,7 @@ public class GrassTests : IDisposable
         Assert.Equal(Tilt(Blades(at, 0.01f).Single().M), settled, 1);
     }
 
-    // J9: other players on the ground, a mount with a rider and the spinning wheels of a cart
+    // Other players on the ground, a mount with a rider and the spinning wheels of a cart
     // press grass too; a mount without a rider does not (so the cart behind one presses alone).
     [Theory]
     [InlineData("player", true)]
@@ -135,7 +135,7 @@ public class GrassTests : IDisposable
         Assert.Equal(presses, Bent() > 0);
     }
 
-    // J9: blades on cells the owner paints as cleared fade to scale 0, and fade back in once the
+    // Blades on cells the owner paints as cleared fade to scale 0, and fade back in once the
     // paint under them is no longer cleared.
     [Fact]
     public void ClearedCellsFadeBladesOutAndBackIn()
@@ -157,7 +157,7 @@ public class GrassTests : IDisposable
         Assert.All(Scales(), s => Assert.Equal(1f, s, 3));
     }
 
-    // J10: a walked trail, once the zone exists and the live prints of the walk have faded,
+    // A walked trail, once the zone exists and the live prints of the walk have faded,
     // leaves permanent prints, every one on a worn cell.
     [Fact]
     public void WalkedTrailLeavesPrintsOnWornCells()
@@ -172,7 +172,7 @@ public class GrassTests : IDisposable
         Assert.Contains($"{marks.Length} in 1 Zonen", TrailMarks.DebugState());
     }
 
-    // J10: worn cells show prints on plain ground, and turning Enabled off removes them; none
+    // Worn cells show prints on plain ground, and turning Enabled off removes them; none
     // under water, in the Ashlands, on cultivated ground (as a client that does not own the zone
     // sees it before the owner clears the record), beside a live print, or without a graphics
     // device. Each case has its own place, as live prints outlast the world's restart.

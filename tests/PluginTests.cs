@@ -28,7 +28,7 @@ public class PluginTests : IDisposable
     private static bool Patched(Type type, string method) =>
         Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains(Plugin.PluginGuid) == true;
 
-    // J1: the loader puts the plug-in up: Enabled in the .cfg and synced, the "Footpath" object
+    // The loader puts the plug-in up: Enabled in the .cfg and synced, the "Footpath" object
     // with its components, the log line; without a graphics device only the collector and no
     // rendering patches. Destroying the plug-in removes its patches.
     [Theory]
@@ -57,7 +57,7 @@ public class PluginTests : IDisposable
         Assert.False(Patched(typeof(FootStep), "RPC_Step"));
     }
 
-    // J1: beside a plug-in it lists as incompatible, the loader refuses it and says why.
+    // Beside a plug-in it lists as incompatible, the loader refuses it and says why.
     [Fact]
     public void LoaderRefusesThePluginBesideAnIncompatibleOne()
     {
@@ -80,7 +80,7 @@ public class PluginTests : IDisposable
     private static int? Order(ConfigEntryBase entry) =>
         ((ConfigurationManagerAttributes)entry.Description.Tags.Single()).Order;
 
-    // J14: OrderedConfig writes its entries into the .cfg, numbered so the configuration manager
+    // OrderedConfig writes its entries into the .cfg, numbered so the configuration manager
     // lists them in bind order, hands only synced entries to the sink, and an edited value is read
     // back by a new ConfigFile. ModVersion accepts any patch of the same minor version.
     [Fact]

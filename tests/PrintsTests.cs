@@ -1,5 +1,5 @@
 /*
- * J11, live prints, through the plug-in as the loader puts it up: the stand-in FootStep fires the
+ * Live prints, through the plug-in as the loader puts it up: the stand-in FootStep fires the
  * patched RPC_Step as the player walks.
  */
 using Footpath.Core;
@@ -17,7 +17,7 @@ public class PrintsTests
 
     private int Steps => _player.GetComponent<FootStep>().m_steps;
 
-    // J11: every step leaves a print of two parts; while it lasts, TrailMarks leaves the worn cells
+    // Every step leaves a print of two parts; while it lasts, TrailMarks leaves the worn cells
     // around it out; after FadeSec it is gone from the particles and from the records, and the
     // marks come back.
     [Fact]

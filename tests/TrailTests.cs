@@ -1,5 +1,5 @@
 /*
- * J2 to J8, the trail jobs, through the plug-in as the loader puts it up, on the stand-in world:
+ * The trail jobs, through the plug-in as the loader puts it up, on the stand-in world:
  * the player walks, the collector sends the steps to the zone's owner, which credits, decays,
  * paints and saves them; a client that does not own the zone predicts and reloads.
  */
@@ -38,7 +38,7 @@ public class TrailTests
     private void Operate(float x, TerrainModifier.PaintType type, float radius)
         => _tc.DoOperation(new Vector3(x, 32f, 0f), new TerrainOp.Settings { m_paintType = type, m_paintRadius = radius });
 
-    // J3: 30 m across the border of zones 0 and 1: both zones are created, and their owner (this
+    // 30 m across the border of zones 0 and 1: both zones are created, and their owner (this
     // client) credits the path at full weight and one cell either side at half, nothing beyond.
     [Fact]
     public void WalkingAcrossAZoneBorderWearsBothZones()
@@ -56,7 +56,7 @@ public class TrailTests
         Assert.True(TrailZone.Find(0, 0).IsOwner && TrailZone.Find(1, 0).IsOwner);
     }
 
-    // J3: riding, the player is attached and the mount wears, two cells either side for a
+    // Riding, the player is attached and the mount wears, two cells either side for a
     // radius of 1.5.
     [Fact]
     public void RiddenMountWearsAWiderStrip()
@@ -70,7 +70,7 @@ public class TrailTests
         Assert.Equal(0f, Wear(14f, 3f));
     }
 
-    // J3: the wheels of a cart pulled along x roll at z = ±0.8; they wear only on the client that
+    // The wheels of a cart pulled along x roll at z = ±0.8; they wear only on the client that
     // owns the cart.
     [Theory]
     [InlineData(1000L, true)]
@@ -86,7 +86,7 @@ public class TrailTests
         Assert.Equal(worn, Wear(9f, 1f) > 0f); // behind the player's start, only wheels pass
     }
 
-    // J3: steps are refused where trails may not wear in.
+    // Steps are refused where trails may not wear in.
     [Theory]
     [InlineData("mountain")]
     [InlineData("deep north")]
@@ -110,7 +110,7 @@ public class TrailTests
         Assert.False(Zone.HasAnyWear());
     }
 
-    // J4: steps in a zone without a compiler are buffered; 10 s after the zone is ready this client
+    // Steps in a zone without a compiler are buffered; 10 s after the zone is ready this client
     // creates it, 3 s later when a peer with a lower id stands in it; then the buffer goes out.
     [Theory]
     [InlineData(0L, 10f)]
@@ -129,7 +129,7 @@ public class TrailTests
         Assert.Equal(0.25f, Wear(11f, 0f), 2);
     }
 
-    // J4: a ride buffers more cells than one packet holds before the zone exists; all of them
+    // A ride buffers more cells than one packet holds before the zone exists; all of them
     // arrive once it is created, the ride's end as well as its start.
     [Fact]
     public void StepsBufferedPastOnePacketAllArrive()
@@ -144,7 +144,7 @@ public class TrailTests
         Assert.Equal(0.25f, Wear(19f, 0f), 2);
     }
 
-    // J5: the owner saves the grid on the compiler's ZDO; a new TrailZone on that ZDO reads it back.
+    // The owner saves the grid on the compiler's ZDO; a new TrailZone on that ZDO reads it back.
     [Fact]
     public void SavedGridIsReadBackByANewTrailZone()
     {
@@ -163,7 +163,7 @@ public class TrailTests
         Assert.Equal(0.125f, Wear(13f, -1f), 2);
     }
 
-    // J5: a client that does not own the zone predicts its own steps (the RPC leaves for the
+    // A client that does not own the zone predicts its own steps (the RPC leaves for the
     // owner), and the owner's grid replaces the prediction once the ZDO's revision moves.
     [Fact]
     public void NonOwnerPredictsUntilTheOwnersGridArrives()
@@ -182,7 +182,7 @@ public class TrailTests
         Assert.Equal(0.6f, Wear(20f, 0f), 3);
     }
 
-    // J5: three walks make 0.58; walked again 5 and 10 days later, the path is counted on three
+    // Three walks make 0.58; walked again 5 and 10 days later, the path is counted on three
     // days and keeps 0.4 after 100 days, while the cells beside it (0.33, never over 0.5) fade out.
     [Fact]
     public void DaysDecayWearButThreeWalkedDaysMakeAPath()
@@ -204,7 +204,7 @@ public class TrailTests
         Assert.Equal(0f, Wear(13f, 1f));
     }
 
-    // J6: two walks give the path 0.44 and its sides 0.23. The paint pass writes red for 0.3 and
+    // Two walks give the path 0.44 and its sides 0.23. The paint pass writes red for 0.3 and
     // more only; dirt from a hoe stays as the floor and is not painted over; a cultivated cell
     // loses its record.
     [Fact]
@@ -227,7 +227,7 @@ public class TrailTests
         Assert.Equal(1f, _tc.m_paintMask[I(14, 0)].g);
     }
 
-    // J7: replanting (Reset paint that clears) over the painted trail clears its wear and marks the
+    // Replanting (Reset paint that clears) over the painted trail clears its wear and marks the
     // cells Maintained; walked on again, they earn nothing while the rest of the path grows.
     [Fact]
     public void ReplantingClearsTheTrailAndItEarnsNoMore()
@@ -252,8 +252,9 @@ public class TrailTests
         .SelectMany(r => r.m_instances.Take(r.m_instanceCount))
         .Where(m => Mathf.Abs(m.m03 - at.x) < 1.5f && Mathf.Abs(m.m23 - at.z) < 1.5f).ToArray();
 
-    // J8 on a client that does not own the zone. The owner's writes are replayed from the bytes
-    // this client wrote while it owned the zone: T1 with a trail at a, T2 with one more at b.
+    // A terrain reload on a client that does not own the zone. The owner's writes are replayed
+    // from the bytes this client wrote while it owned the zone: T1 with a trail at a, T2 with one
+    // more at b.
     // Back to T1 drops paint at b (not ours): a paint-only Poke, but the grass at a is regrown.
     // T2 changes only the trail channel, as the grid says: the grass stays and GrassLayer hides
     // the blades on the now cleared cells at b. T2 again with a new revision is not reloaded.
@@ -303,7 +304,7 @@ public class TrailTests
         Assert.Equal(Zdo.DataRevision, _tc.m_lastDataRevision);
     }
 
-    // J2: with Enabled = false in the .cfg, neither walking nor steps sent by the RPC wear anything,
+    // With Enabled = false in the .cfg, neither walking nor steps sent by the RPC wear anything,
     // on the owner's client nor as a prediction on another; an existing trail is neither painted
     // nor decayed.
     [Fact]

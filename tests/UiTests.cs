@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 public class UiTests
 {
-    // J13: a created button is placed under its parent and wears the game's sprite, sound,
+    // A created button is placed under its parent and wears the game's sprite, sound,
     // colours and caption style; its click runs the action.
     [Fact]
     public void CreateMakesAGameStyledButtonThatRunsItsAction()
